@@ -118,9 +118,9 @@ internal class UpdateInstaller {
     }
     private static void ConfirmStartup() {
         if (launched == null) throw new Exception("新版未能启动，已恢复上一个版本");
-        // Without a token, a launch only succeeds if the process exits within 5 seconds.
+        // Without a token, a launch fails if the process exits within 5 seconds.
         if (!plan.ContainsKey("handshakeToken")) {
-            if (!launched.WaitForExit(5000)) throw new Exception("新版启动未完成，已恢复上一个版本");
+            if (launched.WaitForExit(5000)) throw new Exception("新版启动未完成，已恢复上一个版本");
             return;
         }
         DateTime expires = DateTime.UtcNow.AddSeconds(60); string file = Path.Combine(work, "launched.json");

@@ -118,7 +118,7 @@ public class UpdateInstallerTests {
     }
 
     [Fact]
-    public void UpdateWithoutTokenCompletesWhenThePlayerCloses() {
+    public void UpdateWithoutTokenCompletesWhenThePlayerKeepsRunning() {
         Setup s = new Setup();
         s.Plan.Remove("handshakeToken"); s.Plan["restartArgs"] = new[] { "--test-hidden" };
         Assert.Equal(0, s.Run());
@@ -127,13 +127,12 @@ public class UpdateInstallerTests {
     }
 
     [Fact]
-    public void LaunchThatStaysOpenIsEndedAndRolledBack() {
+    public void LaunchWithoutTokenThatClosesAtOnceIsRolledBack() {
         Setup s = new Setup();
         s.Plan.Remove("handshakeToken");
-        Stopwatch clock = Stopwatch.StartNew();
+        // The plugin installer stand-in closes as soon as it has logged, as a crashing player would.
+        s.Files[Exe] = File.ReadAllBytes(Path.Combine(Root, "stubs/MQPluginInstaller/bin/Debug/net48/MQPluginInstaller.exe"));
         Assert.Equal(1, s.Run());
-        // The new player stays open ten seconds, so only taskkill lets the installer end sooner.
-        Assert.InRange(clock.Elapsed.TotalSeconds, 5, 9);
         Assert.Equal("新版启动未完成，已恢复上一个版本", s.Status("error"));
         AssertRolledBack(s);
     }

@@ -1,6 +1,6 @@
 // Stand-in for the music player that the update installer starts. It appends its arguments as one
 // tab-separated line to player.log beside its exe, answers --mq-update-plan=FILE with launched.json
-// beside that plan, then stays open as a player does: ten seconds, or two in the hidden test mode.
+// beside that plan, then stays open as a player does: ten seconds.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -17,6 +17,6 @@ internal class Player {
             Dictionary<string, object> plan = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "launched.json"), json.Serialize(new { token = plan["handshakeToken"], version = plan["version"], pid = Process.GetCurrentProcess().Id }));
         }
-        Thread.Sleep(Array.IndexOf(args, "--test-hidden") >= 0 ? 2000 : 10000);
+        Thread.Sleep(10000);
     }
 }
