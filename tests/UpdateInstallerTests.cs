@@ -16,6 +16,7 @@ public class UpdateInstallerTests {
     const string Exe = "铭谦Music.exe";
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     static readonly byte[] Player = File.ReadAllBytes(Path.Combine(Root, "stubs/Player/bin/Debug/net48/Player.exe"));
+    static readonly byte[] PluginInstaller = File.ReadAllBytes(Path.Combine(Root, "stubs/MQPluginInstaller/bin/Debug/net48/MQPluginInstaller.exe"));
 
     static string Hash(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
     static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
@@ -102,7 +103,7 @@ public class UpdateInstallerTests {
     [Fact]
     public void UpdateRunsThePluginInstaller() {
         Setup s = new Setup();
-        s.Files["resources/plugin-setup/MQPluginInstaller.exe"] = File.ReadAllBytes(Path.Combine(Root, "stubs/MQPluginInstaller/bin/Debug/net48/MQPluginInstaller.exe"));
+        s.Files["resources/plugin-setup/MQPluginInstaller.exe"] = PluginInstaller;
         Assert.Equal(0, s.Run());
         Assert.Equal("complete", s.Status("phase"));
         Assert.Equal("--resources=" + Path.Combine(s.App, "resources") + "\n", WaitFor(Path.Combine(s.App, "resources/plugin-setup/plugin-setup.log")));
@@ -131,7 +132,7 @@ public class UpdateInstallerTests {
         Setup s = new Setup();
         s.Plan.Remove("handshakeToken");
         // The plugin installer stand-in closes as soon as it has logged, as a crashing player would.
-        s.Files[Exe] = File.ReadAllBytes(Path.Combine(Root, "stubs/MQPluginInstaller/bin/Debug/net48/MQPluginInstaller.exe"));
+        s.Files[Exe] = PluginInstaller;
         Assert.Equal(1, s.Run());
         Assert.Equal("新版启动未完成，已恢复上一个版本", s.Status("error"));
         AssertRolledBack(s);
