@@ -63,7 +63,7 @@ internal class UpdateInstaller {
     /// Appending the directory separator keeps C:\app2 from counting as below C:\app. A root is never below
     /// itself, which is why equality is checked separately.
     /// </summary>
-    private static bool Below(string root, string file) { string a = Path.GetFullPath(file), b = Path.GetFullPath(root); return a.StartsWith(b.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
+    private static bool Below(string root, string file) { return Path.GetFullPath(file).StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
     private static void NoLinks(string folder) { for (DirectoryInfo d = new DirectoryInfo(folder); d != null; d = d.Parent) if (d.Exists && (d.Attributes & FileAttributes.ReparsePoint) != 0) throw new Exception("安装目录不能是符号链接"); }
     private static string EntryPath(string name) {
         if (String.IsNullOrWhiteSpace(name) || name.Contains("\\") || name.Contains(":") || name.StartsWith("/") || name.Length > 200) throw new Exception("更新包包含无效路径");
