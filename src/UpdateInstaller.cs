@@ -186,7 +186,7 @@ internal class UpdateInstaller {
                     // under mask 0xF000 is the symbolic-link type, so link entries are refused.
                     // Each entry must also be listed in the manifest exactly once, with a matching
                     // size.
-                    if (!seen.Add(entry.FullName) || !files.TryGetValue(entry.FullName, out Dictionary<string, object> fileRecord) || Convert.ToInt64(fileRecord["size"]) != entry.Length || ((((uint)entry.ExternalAttributes) >> 16) & 0xF000) == 0xA000) throw new Exception("更新包文件清单不匹配");
+                    if (!seen.Add(entry.FullName) || !files.TryGetValue(entry.FullName, out Dictionary<string, object> fileRecord) || Convert.ToInt64(fileRecord["size"]) != entry.Length || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) throw new Exception("更新包文件清单不匹配");
                     // Total expanded size is capped at 2 GiB (2147483648 bytes).
                     uncompressed += entry.Length; if (uncompressed > 2147483648L) throw new Exception("更新包展开后过大");
                     Directory.CreateDirectory(Path.GetDirectoryName(result));
